@@ -421,6 +421,17 @@ namespace SIRTCOM
                     }
                 }
             }
+
+            foreach (PAM p in PamListe)
+            {
+                if (p.State == PAM.PAMStates.InPamRegister && p.GetTime() > Timeout_s)
+                {
+                    p.State = PAM.PAMStates.Timeout;
+                    p.TimeoutOccured = true;
+                    p.StopTime();
+                    FireEventStateChanged(p.EinbauplatzNr, 9, p.RadioAddress);
+                }
+            }
             
             return ret;
         }

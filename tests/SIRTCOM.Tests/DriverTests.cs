@@ -33,18 +33,16 @@ namespace SIRTCOM.Tests
         [Fact]
         public void J2_TheLogHasTheDllAndItsVersionThenEveryStepWithItsTime()
         {
-            using (var station = new Station())
-            {
-                Assert.Equal(typeof(Statemashine).Assembly.GetName().Version.ToString(), station.Sm.GetCOMVersion());
-                Assert.Equal("SIRT driver stand-in 1.0", station.Sm.GetDLLVersion());
-                Assert.True(station.Sm.LogToFile("step of the test station"));
+            var station = new Station();
+            Assert.Equal(typeof(Statemashine).Assembly.GetName().Version.ToString(), station.Sm.GetCOMVersion());
+            Assert.Equal("SIRT driver stand-in 1.0", station.Sm.GetDLLVersion());
+            Assert.True(station.Sm.LogToFile("step of the test station"));
 
-                string[] lines = File.ReadAllLines(station.Log);
-                Assert.EndsWith("\tSIRTCOM DLL " + typeof(Statemashine).Assembly.Location, lines[0]);
-                Assert.EndsWith("\tSIRTCOM Version " + station.Sm.GetCOMVersion(), lines[1]);
-                Assert.EndsWith("\tstep of the test station", lines.Last());
-                Assert.All(lines, l => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\t", l));
-            }
+            string[] lines = File.ReadAllLines(station.Log);
+            Assert.EndsWith("\tSIRTCOM DLL " + typeof(Statemashine).Assembly.Location, lines[0]);
+            Assert.EndsWith("\tSIRTCOM Version " + station.Sm.GetCOMVersion(), lines[1]);
+            Assert.EndsWith("\tstep of the test station", lines.Last());
+            Assert.All(lines, l => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\t", l));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SIRTCOM;
 using Xunit;
@@ -10,12 +11,12 @@ using Xunit;
 namespace SIRTCOM.Tests
 {
     /// <summary>The air of the tests and a Statemashine joined as the COM client joins it.</summary>
-    public sealed class Station : IDisposable
+    public sealed class Station
     {
         public readonly Statemashine Sm = new Statemashine();
         public readonly string Log = Path.GetTempFileName();
         public readonly List<MyEventArgs> Events = new List<MyEventArgs>();
-        bool started;
+        int runs;
 
         public Station(params byte[][] frames)
         {
@@ -50,13 +51,18 @@ namespace SIRTCOM.Tests
         public int Send(byte slot, uint address, string zieladresse = "") =>
             Sm.SendPAM(address.ToString(), "0101", zieladresse, 0, slot, 0, "", "0", false);
 
-        /// <summary>Starts the worker and waits until the condition holds (at most 10 s).</summary>
+        /// <summary>
+        /// Starts the worker, waits until the condition holds (at most 10 s), then stops it and waits for its
+        /// last round, so that the test and the next one have the stick alone.
+        /// </summary>
         public void Run(Func<bool> until)
         {
-            started = true;
+            runs++;
             Sm.Start();
             var clock = Stopwatch.StartNew();
             while (!until() && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
+            Sm.Stop();
+            while (Regex.Matches(File.ReadAllText(Log), "Worker Thread endet").Count < runs && clock.Elapsed.TotalSeconds < 20) Thread.Sleep(50);
         }
 
         public byte[] EventTypes(byte slot)
@@ -70,15 +76,6 @@ namespace SIRTCOM.Tests
             byte p12;
             Assert.Equal(0, Sm.GetPamRegister(out a1, out a2, out a3, out a4, out a5, out p12));
             return new[] { a1, a2, a3, a4, a5 }.Where(a => a != "4294967295").ToArray();
-        }
-
-        /// <summary>Stops the worker and waits for its last round, so that the next test has the stick alone.</summary>
-        public void Dispose()
-        {
-            if (!started) return;
-            Sm.Stop();
-            var clock = Stopwatch.StartNew();
-            while (!File.ReadAllText(Log).Contains("Worker Thread endet") && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
         }
     }
 }
