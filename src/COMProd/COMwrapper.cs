@@ -21,6 +21,7 @@ namespace SIRTCOM
     {
         
         private object thisLock = new Object();
+        private object logLock = new Object();
         private Wrapper objWrapper;
         private List<SIRTCOM.PAM> PamListe;
         private Thread WorkerThread;
@@ -60,9 +61,12 @@ namespace SIRTCOM
         {
             try
             {
-                System.IO.StreamWriter w = System.IO.File.AppendText(this.LogFileName);
-                w.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + Text);
-                w.Close();
+                lock (logLock)
+                {
+                    System.IO.StreamWriter w = System.IO.File.AppendText(this.LogFileName);
+                    w.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + Text);
+                    w.Close();
+                }
 
                 return true;
             }
@@ -263,7 +267,11 @@ namespace SIRTCOM
         {
             int ret;
             PAM pam = GetPAM(EinbauplatzNr);
-            this.PamListe.Remove(pam);
+            if (pam == null) return -1;
+            lock (thisLock)
+            {
+                this.PamListe.Remove(pam);
+            }
             ret = SendPAM(pam.RadioAddress, pam.CommandHex, pam.Zieladresse, pam.P81_1, pam.EinbauplatzNr, pam.level, pam.KeyHex, pam.Pin.ToString(),pam.IsEncrypted);
             return ret;
         }
@@ -402,7 +410,7 @@ namespace SIRTCOM
                     if (PamReg != 4294967295 && PamReg != 0)
                     {
                         LogToFile(" in Pamregister " + (1 + (i - 1) / 4).ToString() + ": " + PamReg.ToString());
-                        foreach (PAM p in PamListe)
+                        foreach (PAM p in PamListeKopie())
                         {
                             if (Convert.ToInt64(p.RadioAddress.Trim()) == Convert.ToInt64(PamReg.ToString().Trim()))
                             {
@@ -422,7 +430,7 @@ namespace SIRTCOM
                 }
             }
 
-            foreach (PAM p in PamListe)
+            foreach (PAM p in PamListeKopie())
             {
                 if (p.State == PAM.PAMStates.InPamRegister && p.GetTime() > Timeout_s)
                 {
@@ -466,13 +474,16 @@ namespace SIRTCOM
                 {
                     if (RECResponseBuffer[8] == 1 || RECResponseBuffer[8] == 0) 
                     {
-                        if (!RadioAddrList.Contains(RecvdAddress))
+                        lock (thisLock)
                         {
-                            RadioAddrList.Add(RecvdAddress);
+                            if (!RadioAddrList.Contains(RecvdAddress))
+                            {
+                                RadioAddrList.Add(RecvdAddress);
+                            }
                         }
                     }
                     bool found = false;
-                    foreach (PAM p in PamListe)
+                    foreach (PAM p in PamListeKopie())
                     {
                         if (Convert.ToInt64(p.RadioAddress.Trim()) == Convert.ToInt64(RecvdAddress.ToString().Trim()) || Convert.ToInt64(p.Zieladresse.Trim()) == Convert.ToInt64(RecvdAddress.ToString().Trim()))
                         {
@@ -537,7 +548,7 @@ namespace SIRTCOM
         public bool WaitingForSEMIInPamRegister()
         {
 
-            foreach (PAM p in PamListe)
+            foreach (PAM p in PamListeKopie())
             {
                 if ((p.State == PAM.PAMStates.InPamRegister) || (p.State == PAM.PAMStates.Send)) return true;
             }
@@ -546,7 +557,7 @@ namespace SIRTCOM
 
         public PAM GetPAM(byte EinbauplatzNr)
         {
-            foreach (PAM p in PamListe)
+            foreach (PAM p in PamListeKopie())
             {
                 if (p.EinbauplatzNr == EinbauplatzNr) 
                 {
@@ -558,7 +569,7 @@ namespace SIRTCOM
 
         public PAM GetPAM(string RadioAddress)
         {
-            foreach (PAM p in PamListe)
+            foreach (PAM p in PamListeKopie())
             {
                 if (Convert.ToInt64(p.RadioAddress) == Convert.ToInt64(RadioAddress) || Convert.ToInt64(p.Zieladresse) == Convert.ToInt64(RadioAddress))
                 {
@@ -568,17 +579,31 @@ namespace SIRTCOM
             return null;
         }
 
+        private PAM[] PamListeKopie()
+        {
+            lock (thisLock)
+            {
+                return PamListe.ToArray();
+            }
+        }
+
         public void ClearBUPRadioAdresses()
         {
-            this.RadioAddrList.Clear();
+            lock (thisLock)
+            {
+                this.RadioAddrList.Clear();
+            }
         }
 
         public string GetBUPRadioAdresses()
         {
             string s = "";
-            foreach (long pam in RadioAddrList)
+            lock (thisLock)
             {
-                s += pam.ToString() + " ";
+                foreach (long pam in RadioAddrList)
+                {
+                    s += pam.ToString() + " ";
+                }
             }
             return s.Trim();
         }
@@ -586,7 +611,7 @@ namespace SIRTCOM
         public bool AllPAMsAreFinished()
         {
             
-            foreach (PAM p in PamListe)
+            foreach (PAM p in PamListeKopie())
             {
 
                 if ((p.State == PAM.PAMStates.InPamRegister) || (p.State == PAM.PAMStates.Send))

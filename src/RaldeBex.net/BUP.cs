@@ -49,6 +49,12 @@ namespace SIRTCOM
             TextData = TextData + "AppCODE : " + AppCODE.ToString() + "\r\n";
 
 
+            //Counter
+
+            Counter = ResponseBuffer[9];
+            TextData = TextData + "Counter : " + Counter.ToString() + "\r\n";
+
+
 
             //RadioAdr
 

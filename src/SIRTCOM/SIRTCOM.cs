@@ -338,7 +338,7 @@ namespace SIRTCOM
             History_Error_Limit_days = ResponseBuffer[84];
             TextData += ("History_Error_Limit_days: " + History_Error_Limit_days.ToString() + "\r\n");
 
-            var e = new byte[10]
+            var e = new byte[9]
             {
                 ResponseBuffer[85],
                 ResponseBuffer[86],
@@ -348,8 +348,7 @@ namespace SIRTCOM
                 ResponseBuffer[90],
                 ResponseBuffer[91],
                 ResponseBuffer[92],
-                ResponseBuffer[93],
-                ResponseBuffer[94]
+                ResponseBuffer[93]
             };
             Customer_specific_text = Encoding.Default.GetString(e);
             TextData += ("Customer_specific_text: " + Customer_specific_text.ToString() + "\r\n");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SirtDLL;
 using Xunit;
 
@@ -43,6 +44,14 @@ namespace SIRTCOM.Tests
             Assert.EndsWith("\tSIRTCOM Version " + station.Sm.GetCOMVersion(), lines[1]);
             Assert.EndsWith("\tstep of the test station", lines.Last());
             Assert.All(lines, l => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\t", l));
+
+            // the client and the worker log at the same time: no line is lost
+            ThreadStart steps = () => { for (int i = 0; i < 500; i++) station.Sm.LogToFile("parallel step"); };
+            var other = new Thread(steps);
+            other.Start();
+            steps();
+            other.Join();
+            Assert.Equal(1000, File.ReadAllLines(station.Log).Count(l => l.EndsWith("\tparallel step")));
         }
 
         [Fact]

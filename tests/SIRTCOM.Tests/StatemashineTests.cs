@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace SIRTCOM.Tests
@@ -33,7 +34,13 @@ namespace SIRTCOM.Tests
         [Fact]
         public void J4_APamGetsItsSemi()
         {
-            var station = new Station(Semi(A));
+            byte[] semi = Semi(A);
+            Encoding.ASCII.GetBytes("LINE 3   ").CopyTo(semi, 85); // Customer_specific_text, 85..93
+            semi[94] = 0x01;                                       // Time_of_FDR_Reset, 94..95: 300
+            semi[95] = 0x2C;
+            var station = new Station(semi, Semi(B));
+            // the client's handler sends the next PAM while the worker walks the PAM list
+            station.Sm.OnStateChanged += (sender, e) => { if (e.EinbauplatzNr == 1 && e.Eventtype == 2) station.Send(2, B); };
             Assert.Equal(0, station.Send(1, A));
             Assert.Equal(PAM.PAMStates.Send, station.Sm.GetPAM(1).State);
             Assert.True(station.Sm.WaitingForSEMIInPamRegister());
@@ -43,12 +50,16 @@ namespace SIRTCOM.Tests
             PAM pam = station.Sm.GetPAM(1);
             Assert.Same(pam, station.Sm.GetPAM(A.ToString()));
             Assert.Equal(new byte[] { 2, 8 }, station.EventTypes(1));
+            Assert.Equal(PAM.PAMStates.SEMI_Received, station.Sm.GetPAM(2).State);
+            Assert.DoesNotContain("Exception in Worker Thread", File.ReadAllText(station.Log));
             Assert.Equal(PAM.PAMStates.SEMI_Received, pam.State);
             Assert.False(station.Sm.WaitingForSEMIInPamRegister());
             Assert.Equal(A.ToString(), pam.Semi.RadioAdr);
             Assert.Equal("12345", pam.Semi.Billing_Volume);
             Assert.Equal("Command not supported. Pin access is locked.", pam.Semi.GetPamErrorMessage());
             Assert.Contains("PamErrorMessage: Command not supported. Pin access is locked.", pam.Semi.TextData);
+            Assert.Equal("LINE 3   ", pam.Semi.Customer_specific_text);
+            Assert.Equal(300, pam.Semi.Time_of_FDR_Reset);
         }
 
         [Fact]
@@ -107,6 +118,7 @@ namespace SIRTCOM.Tests
             Assert.Equal(new object[] { A.ToString(), "0102", (byte)2, Key, 1234m, true },
                 new object[] { pam.RadioAddress, pam.CommandHex, pam.level, pam.KeyHex, pam.Pin, pam.IsEncrypted });
             Assert.Equal(new[] { A.ToString() }, station.Register());
+            Assert.Equal(-1, station.Sm.ResendPam(9));
         }
 
         [Fact]
@@ -114,11 +126,15 @@ namespace SIRTCOM.Tests
         {
             var station = new Station(Semi(B));
             station.Sm.Timeout_s = 0;
+            int timeouts = 0;
+            // the client's handler resends the PAM on its first timeout while the worker walks the PAM list
+            station.Sm.OnStateChanged += (sender, e) => { if (e.Eventtype == 9 && timeouts++ == 0) station.Sm.ResendPam(1); };
             Assert.Equal(0, station.Send(1, A));
 
-            station.Run(station.Sm.AllPAMsAreFinished);
+            station.Run(() => timeouts == 2 && station.Sm.AllPAMsAreFinished());
             PAM pam = station.Sm.GetPAM(1);
-            Assert.Equal(new byte[] { 2, 9 }, station.EventTypes(1));
+            Assert.Equal(new byte[] { 2, 9, 2, 9 }, station.EventTypes(1));
+            Assert.DoesNotContain("Exception in Worker Thread", File.ReadAllText(station.Log));
             Assert.Equal(PAM.PAMStates.Timeout, pam.State);
             Assert.True(pam.TimeoutOccured);
             Assert.True(pam.GetTime() > 0);
@@ -128,6 +144,7 @@ namespace SIRTCOM.Tests
         public void J10_EachMeterHeardIsListedOnce()
         {
             byte[] bupA = Station.Frame(A, 0, 0, 0, 0x30, 0x39);
+            bupA[9] = 7; // Counter
             var station = new Station(bupA, Station.Frame(B, 1), bupA);
             Assert.Equal(0, station.Send(1, A));
 
@@ -136,6 +153,7 @@ namespace SIRTCOM.Tests
             Assert.Equal(new byte[] { 2, 0, 0 }, station.EventTypes(1).Take(3));
             Assert.DoesNotContain((byte)1, station.EventTypes(1));
             Assert.Equal("12345", station.Sm.GetPAM(1).Bup.Billing_Volume);
+            Assert.Equal(7, station.Sm.GetPAM(1).Bup.Counter);
             Assert.Equal(PAM.PAMStates.InPamRegister, station.Sm.GetPAM(1).State); // its own address: no change
 
             station.Sm.ClearBUPRadioAdresses();
