@@ -62,7 +62,14 @@ namespace SIRTCOM.Tests
             var clock = Stopwatch.StartNew();
             while (!until() && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
             Sm.Stop();
-            while (Regex.Matches(File.ReadAllText(Log), "Worker Thread endet").Count < runs && clock.Elapsed.TotalSeconds < 20) Thread.Sleep(50);
+            while (Regex.Matches(ReadLog(), "Worker Thread endet").Count < runs && clock.Elapsed.TotalSeconds < 20) Thread.Sleep(50);
+        }
+
+        /// <summary>Reads the log while the worker may still write to it, without keeping it from writing.</summary>
+        string ReadLog()
+        {
+            using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         public byte[] EventTypes(byte slot)
