@@ -13,7 +13,7 @@ namespace SIRTCOM.Tests
         const string Key = "00112233445566778899AABBCCDDEEFF";
 
         [Fact]
-        public void J1_InitialiseOpensAndActivatesTheStick_OrReportsTheDriversError()
+        public void InitialiseOpensAndActivatesTheStick_OrReportsTheDriversError()
         {
             var sm = new Statemashine();
             string log = Path.GetTempFileName();
@@ -32,7 +32,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J2_TheLogHasTheDllAndItsVersionThenEveryStepWithItsTime()
+        public void TheLogHasTheDllAndItsVersionThenEveryStepWithItsTime()
         {
             var station = new Station();
             Assert.Equal(typeof(Statemashine).Assembly.GetName().Version.ToString(), station.Sm.GetCOMVersion());
@@ -55,7 +55,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J12_WrapperCallsReachTheDriver()
+        public void WrapperCallsReachTheDriver()
         {
             var w = new Wrapper();
             byte p12, p12_02;
@@ -99,7 +99,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J13_StringParameterCallsReachTheDriver()
+        public void StringParameterCallsReachTheDriver()
         {
             var sirt = new SirtInterface();
             byte p12;
@@ -137,7 +137,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J14_SerialNumbersAndHex()
+        public void SerialNumbersAndHex()
         {
             var sirt = new SirtInterface();
             Assert.Equal("990163", sirt.ConvertSerialNrToFabnr("99040163"));

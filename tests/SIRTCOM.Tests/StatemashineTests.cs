@@ -14,7 +14,7 @@ namespace SIRTCOM.Tests
         static byte[] Semi(uint address) => Station.Frame(address, 8, 0, 0, 0x30, 0x39, 0, 0x05);
 
         [Fact]
-        public void J3_ClearPamEmptiesThePamListAndTheSticksRegister()
+        public void ClearPamEmptiesThePamListAndTheSticksRegister()
         {
             var station = new Station();
             Assert.Equal(0, station.Send(1, A));
@@ -32,7 +32,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J4_APamGetsItsSemi()
+        public void APamGetsItsSemi()
         {
             byte[] semi = Semi(A);
             Encoding.ASCII.GetBytes("LINE 3   ").CopyTo(semi, 85); // Customer_specific_text, 85..93
@@ -63,7 +63,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J5_ADebugReplyIsDecoded()
+        public void ADebugReplyIsDecoded()
         {
             var fields = new byte[40];
             fields[36] = 0x80; // Volume_Per_pulse, bytes 50..53: sign bit and 1.0 * 65536
@@ -79,7 +79,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J6_TheBupFromTheNewAddressEndsTheAddressChange()
+        public void TheBupFromTheNewAddressEndsTheAddressChange()
         {
             var station = new Station(Station.Frame(B, 0));
             Assert.Equal(0, station.Send(1, A, B.ToString()));
@@ -94,7 +94,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J7_AnEncryptedReplyIsDecryptedThenDecoded()
+        public void AnEncryptedReplyIsDecryptedThenDecoded()
         {
             var station = new Station(Semi(A));
             Assert.Equal(0, station.Sm.SendPAM(A.ToString(), "0101", "", 0, 1, 0, Key, "1234", true));
@@ -105,7 +105,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J8_ResendPamWritesTheSlotsPamAgain()
+        public void ResendPamWritesTheSlotsPamAgain()
         {
             var station = new Station(Semi(A));
             Assert.Equal(0, station.Sm.SendPAM(A.ToString(), "0102", "", 0, 1, 2, Key, "1234", true));
@@ -122,7 +122,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J9_APamWithoutReplyTimesOut()
+        public void APamWithoutReplyTimesOut()
         {
             var station = new Station(Semi(B));
             station.Sm.Timeout_s = 0;
@@ -141,7 +141,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J10_EachMeterHeardIsListedOnce()
+        public void EachMeterHeardIsListedOnce()
         {
             byte[] bupA = Station.Frame(A, 0, 0, 0, 0x30, 0x39);
             bupA[9] = 7; // Counter
@@ -161,7 +161,7 @@ namespace SIRTCOM.Tests
         }
 
         [Fact]
-        public void J11_TheRegisterHoldsFivePams()
+        public void TheRegisterHoldsFivePams()
         {
             var station = new Station();
             for (byte slot = 1; slot <= 5; slot++) Assert.Equal(0, station.Send(slot, A + slot));
