@@ -34,7 +34,7 @@ namespace SIRTCOM
             //************************
             //Antwort aufbereiten
             //************************
-            HexData = BitConverter.ToString(ResponseBuffer).Replace("-", " ").Substring(0, ushort.Parse("63"));
+            HexData = BitConverter.ToString(ResponseBuffer).Replace("-", " ").Substring(0, 63);
             TextData = "HexData: " + HexData + "\r\n";
 
             //RSSI

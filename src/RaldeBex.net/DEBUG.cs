@@ -61,7 +61,7 @@ namespace SIRTCOM
             //Antwort aufbereiten
             //************************
 
-            HexData = BitConverter.ToString(ResponseBuffer).Replace("-", " ").Substring(0, ushort.Parse("183"));
+            HexData = BitConverter.ToString(ResponseBuffer).Replace("-", " ").Substring(0, 183);
             TextData = "HexData: " + HexData + "\r\n";
 
             //Anfang (Period)
