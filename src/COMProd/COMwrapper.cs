@@ -49,7 +49,7 @@ namespace SIRTCOM
 
         public string GetCOMVersion()
         {
-            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(); ;
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         public string GetDLLVersion()
@@ -206,7 +206,7 @@ namespace SIRTCOM
             do
             {
                 bAgain = false;
-                ret = objWrapper.WritePam(P81_1, 0x00, Address, "00", 0, "", (decimal)0, out outP12);
+                ret = objWrapper.WritePam(P81_1, 0x00, Address, "00", 0, "", 0, out outP12);
                 LogToFile("DeletePams: WritePam(P81_1=" + P81_1.ToString() + ", P81_2=0, Addr=" + Address + ",cmdHex=00,level=0,keyhex='',pin=0)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12=" + outP12.ToString() + ", Wdh=" + lastret.ToString());
                 if (ret != 0)
                 {
@@ -412,7 +412,7 @@ namespace SIRTCOM
                         LogToFile(" in Pamregister " + (1 + (i - 1) / 4).ToString() + ": " + PamReg.ToString());
                         foreach (PAM p in PamListeKopie())
                         {
-                            if (Convert.ToInt64(p.RadioAddress.Trim()) == Convert.ToInt64(PamReg.ToString().Trim()))
+                            if (Convert.ToInt64(p.RadioAddress.Trim()) == PamReg)
                             {
                                 if (p.State == PAM.PAMStates.Send)
                                 {
@@ -485,7 +485,7 @@ namespace SIRTCOM
                     bool found = false;
                     foreach (PAM p in PamListeKopie())
                     {
-                        if (Convert.ToInt64(p.RadioAddress.Trim()) == Convert.ToInt64(RecvdAddress.ToString().Trim()) || Convert.ToInt64(p.Zieladresse.Trim()) == Convert.ToInt64(RecvdAddress.ToString().Trim()))
+                        if (Convert.ToInt64(p.RadioAddress.Trim()) == RecvdAddress || Convert.ToInt64(p.Zieladresse.Trim()) == RecvdAddress)
                         {
                             
                             found=true;
@@ -520,7 +520,7 @@ namespace SIRTCOM
                                 LogToFile("BUP received from " + RecvdAddress.ToString() + " for Ebp " + p.EinbauplatzNr);
                                 if (p.ChangeAdresse == true)
                                 {
-                                    if (Convert.ToInt64(RecvdAddress) == Convert.ToInt64(p.Zieladresse))
+                                    if (RecvdAddress == Convert.ToInt64(p.Zieladresse))
                                     {
                                         if (p.DeletedFromPAMRegister == false)
                                         {
@@ -800,14 +800,14 @@ namespace SIRTCOM
         {
             _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Open(ComPort, ctrl00, Convert.ToUInt16(interfaceTimeout), out p12);
             MakeErrorMessage((SirtDLL.SirtInterface.SirtResponse)(_lastErrorCode & 0xFF));
-            return Convert.ToInt32(_lastErrorCode) ;
+            return _lastErrorCode;
         }
 
         public int ClosePort(out byte outP12)
         {
             _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Close(out outP12);
             MakeErrorMessage((SirtDLL.SirtInterface.SirtResponse)(_lastErrorCode & 0xFF));
-            return Convert.ToInt32(_lastErrorCode);
+            return _lastErrorCode;
         }
 
         public int ActivateSirt(byte modul1, byte modul2, byte actTimeout, out byte outP12_01, out byte outP12_02)

@@ -103,7 +103,7 @@ namespace SIRTCOM
                     //Prüfen ob die Adresse geändert wurde und die PAM antwortet
                     if (ChangeAdresse == true)
                     {
-                        if (Convert.ToInt64(Address) == Convert.ToInt64(Zieladresse))
+                        if (Address == Convert.ToInt64(Zieladresse))
                         {
                             //Adresse geändert und erfolgreich
                             State = PAMStates.Addr_Changed;
@@ -120,7 +120,7 @@ namespace SIRTCOM
                     //Prüfen ob die Adresse geändert wurde und die PAM antwortet
                     if (ChangeAdresse == true)
                     {
-                        if (Convert.ToInt64(Address) == Convert.ToInt64(Zieladresse))
+                        if (Address == Convert.ToInt64(Zieladresse))
                         {
                             //Adresse geändert und erfolgreich
                             State = PAMStates.Addr_Changed;
