@@ -867,7 +867,7 @@ namespace SIRTCOM
             uint VarAdPam = Convert.ToUInt32(strAdrDec);
             byte[] Cmd = SirtDLL.Tools.StringToByteArrayFastest(CmdHex);
             SirtDLL.SirtInterface.SirtsWritePamCmd cmd = new SirtDLL.SirtInterface.SirtsWritePamCmd();
-            cmd.CMD = new byte[246];
+            cmd.CMD = new byte[SirtDLL.SirtInterface.SirtCMaxCmdBufferLength];
             cmd.Length = Cmd[0];
             Array.Copy(Cmd, 1, cmd.CMD, 0, Cmd.Length - 1);
             
@@ -905,8 +905,8 @@ namespace SIRTCOM
         public int SendTransparent(string strCmdHex, out byte[] ResponseBuffer, out byte lengthACK)
         {
             SirtDLL.SirtInterface.SirtTransparentCmd cmd = new SirtDLL.SirtInterface.SirtTransparentCmd();
-            cmd.CMD = new byte[246];
-            cmd.ResponseBuffer = new byte[246];
+            cmd.CMD = new byte[SirtDLL.SirtInterface.SirtCMaxCmdBufferLength];
+            cmd.ResponseBuffer = new byte[SirtDLL.SirtInterface.SirtCMaxCmdBufferLength];
             
             byte[] bytCmd = SirtDLL.Tools.StringToByteArrayFastest(strCmdHex);
             Array.Copy(bytCmd, 0, cmd.CMD, 0, bytCmd.Length ) ;

@@ -30,7 +30,7 @@ namespace SIRTCOM.Tests
         /// <summary>A REC frame: the address at 3..6 and 10..13, AppCODE at 8, the telegram's fields from 14 on.</summary>
         public static byte[] Frame(uint address, byte appCode, params byte[] fields)
         {
-            var frame = new byte[246];
+            var frame = new byte[SirtDLL.SirtInterface.SirtCMaxNumberOfResponseData];
             var adr = BitConverter.GetBytes(address).Reverse().ToArray();
             adr.CopyTo(frame, 3);
             adr.CopyTo(frame, 10);
