@@ -6,6 +6,7 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.IO.Ports;
 using System.Diagnostics;
+using SirtResponse = SirtDLL.SirtInterface.SirtResponse;
 
 namespace SIRTCOM
 {
@@ -111,7 +112,7 @@ namespace SIRTCOM
             {
                 LogToFile("DLL Version: " + this.objWrapper.GetDLLVersion());
                 ret = this.objWrapper.ClosePort(out outP12);
-                if ((ret != 0) & (ret != 10) )
+                if ((ret != 0) & (ret != (int)SirtResponse.SirtErrorNotOpen) )
                 {
                     LogToFile("ClosePort ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage());
                 }
@@ -134,7 +135,7 @@ namespace SIRTCOM
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == 9) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
 
             if (ret != 0) return ret;
 
@@ -151,7 +152,7 @@ namespace SIRTCOM
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == 9) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
 
             if (ret != 0) return ret;
 
@@ -166,7 +167,7 @@ namespace SIRTCOM
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == 9) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
             
             return ret;
 
@@ -318,7 +319,7 @@ namespace SIRTCOM
                         PamListe.Add(pam);
                     }
                 }
-                if ((ret != 0) & (ret != 6))
+                if ((ret != 0) & (ret != (int)SirtResponse.SirtErrorPamStackFull))
                 {
                     bAgain = true;
                     lastret++;
@@ -345,13 +346,13 @@ namespace SIRTCOM
             {
                 ret = this.objWrapper.ReadPamReg(0, 0, strAdrDec, out outP12_01, out outResponseBuffer);
                 LogToFile("ReadPamReg ('Adr="+strAdrDec+"')  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh="+ x.ToString());
-                if (ret == 9)
+                if (ret == (int)SirtResponse.SirtErrorTimeout)
                 {
                    x++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == 9) & (x < 9));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (x < 9));
 
             return ret;
 
@@ -371,13 +372,13 @@ namespace SIRTCOM
             {
                 ret = this.objWrapper.ReadPamReg(P82_1, P82_2, "4294967295", out outP12_01, out outResponseBuffer);
                 LogToFile("ReadPamReg P81_1=" + P82_1 + ", p81_2=" + P82_2 + ", Adr=$FFFFFFFF=Wildcard, outP12_01=" + outP12_01.ToString() );
-                if (ret == 9)
+                if (ret == (int)SirtResponse.SirtErrorTimeout)
                 {
                     x++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == 9) & (x < 9));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (x < 9));
 
             byte[] Adr1 = { outResponseBuffer[4], outResponseBuffer[3], outResponseBuffer[2], outResponseBuffer[1] }; //Little Endian
             strAdresse1 = BitConverter.ToUInt32(Adr1, 0).ToString();
@@ -457,17 +458,17 @@ namespace SIRTCOM
                 do
                 { 
                     ret = this.objWrapper.GetRec(1, out RECResponseBuffer, out outP12_01);
-                    if (ret != 0 & ret !=3)
+                    if (ret != 0 & ret != (int)SirtResponse.SirtErrorBupOrSemiStackempty)
                     {
                         LogToFile("GetRec (1,...)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh=" + lastret.ToString());
                     }
-                    if (ret == 9)
+                    if (ret == (int)SirtResponse.SirtErrorTimeout)
                     {
                         lastret++;
                         Thread.Sleep(100);
                     }
                 }
-                while ((ret == 9) & (lastret < 9));
+                while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 9));
                 
                 long RecvdAddress = NumberFromByteArray(RECResponseBuffer, 3, 6);
                 if (RecvdAddress != 0)
