@@ -483,13 +483,11 @@ namespace SIRTCOM
                             }
                         }
                     }
-                    bool found = false;
                     foreach (PAM p in PamListeKopie())
                     {
                         if (Convert.ToInt64(p.RadioAddress.Trim()) == RecvdAddress || Convert.ToInt64(p.Zieladresse.Trim()) == RecvdAddress)
                         {
                             
-                            found=true;
                             p.DataReceivedHandler(RECResponseBuffer, RecvdAddress);
                             
                             if (RECResponseBuffer[8] == 0x08)

@@ -271,24 +271,20 @@ namespace SirtDLL
 
             byte level = Convert.ToByte(sParameter[4], 16);
             UInt32 pin = Convert.ToUInt32(sParameter[5], 16);
-            SirtCryptKey sirtCryptKey2;
+            var sirtCryptKey = new SirtCryptKey();
 
         
-            if ((String.IsNullOrEmpty(sParameter[6])) == true)
+            if (String.IsNullOrEmpty(sParameter[6]))
             {
-                var sirtCryptKey = new SirtCryptKey();
                 sirtCryptKey.key = null; // sirtKey.key muss null bleiben 
-                sirtCryptKey2 = sirtCryptKey;
             }
             else
             {
-                var sirtCryptKey = new SirtCryptKey();
                 byte[] mtelegrammToWritePamAesByte = Tools.StringToByteArrayFastest(sParameter[6]);
                 sirtCryptKey.key = new byte[16];
                 Array.Copy(mtelegrammToWritePamAesByte, 0, sirtCryptKey.key, 0, mtelegrammToWritePamAesByte.Length);
-                sirtCryptKey2 = sirtCryptKey;
             }
-            _lastErrocode = SirtInterface.SirtFunc.SIRT_Write_PAM(p811, p812, adr, sirtsWritePamCmd, level, pin, sirtCryptKey2.key, out p12);
+            _lastErrocode = SirtInterface.SirtFunc.SIRT_Write_PAM(p811, p812, adr, sirtsWritePamCmd, level, pin, sirtCryptKey.key, out p12);
             MakeErrorMessage((SirtInterface.SirtResponse)(_lastErrocode & 0xFF));
             return _lastErrocode;
 
