@@ -104,7 +104,7 @@ namespace SIRTCOM
             byte outP12 = 0;
             byte outP12_01 = 0;
             byte outP12_02 = 0;
-            byte lastret = 0;
+            byte retries = 0;
 
             RadioAddrList = new ArrayList();
 
@@ -124,50 +124,50 @@ namespace SIRTCOM
                 return -1;
             }
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 ret = objWrapper.SIRT_Open(ComPort, 0, 1000, out outP12);
                 if (ret != 0)
                 {
                     LogToFile("SIRT_Open ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage());
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 3));
 
             if (ret != 0) return ret;
 
             LogToFile("SIRT Version: " + this.objWrapper.GetSirtVersion());
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 ret = objWrapper.ActivateSirt(1, 1, 60, out outP12_01, out outP12_02);
                 LogToFile("ActivateSirt (1, 1, 60...) ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage());
                 if (ret != 0)
                 {
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 3));
 
             if (ret != 0) return ret;
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 ret = objWrapper.ActivateSirt(1, 0x11, 60, out outP12_01, out outP12_02);
                 LogToFile("ActivateSirt (1, 17, 60...)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage());
                 if (ret != 0)
                 {
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 3));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 3));
             
             return ret;
 
@@ -201,22 +201,22 @@ namespace SIRTCOM
             byte outP12 = 0x00;
             bool bAgain = false;
             int ret = 0;
-            byte lastret = 0;
+            byte retries = 0;
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 bAgain = false;
                 ret = objWrapper.WritePam(P81_1, 0x00, Address, "00", 0, "", 0, out outP12);
-                LogToFile("DeletePams: WritePam(P81_1=" + P81_1.ToString() + ", P81_2=0, Addr=" + Address + ",cmdHex=00,level=0,keyhex='',pin=0)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12=" + outP12.ToString() + ", Wdh=" + lastret.ToString());
+                LogToFile("DeletePams: WritePam(P81_1=" + P81_1.ToString() + ", P81_2=0, Addr=" + Address + ",cmdHex=00,level=0,keyhex='',pin=0)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12=" + outP12.ToString() + ", Wdh=" + retries.ToString());
                 if (ret != 0)
                 {
                     bAgain = true;
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((bAgain == true) & (lastret < 9));
+            while ((bAgain == true) & (retries < 9));
             return ret;
  
         }
@@ -228,7 +228,7 @@ namespace SIRTCOM
             int ret = 0;
             byte[] outResponseBufPtr;
             bool bAgain = false;
-            byte lastret = 0;
+            byte retries = 0;
 
             lock (thisLock)  
             { 
@@ -245,7 +245,7 @@ namespace SIRTCOM
 
             ReadPams();
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 bAgain = false;
@@ -254,11 +254,11 @@ namespace SIRTCOM
                 if (ret != 0)
                 {
                     bAgain = true;
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((bAgain == true) & (lastret < 9));
+            while ((bAgain == true) & (retries < 9));
             
             return ret;
 
@@ -287,7 +287,7 @@ namespace SIRTCOM
             byte outP12 = 0x00;
             byte responselength = 0;
             int ret;
-            byte lastret = 0;
+            byte retries = 0;
 
             bool bAgain = false;
             PAM pam = new PAM();
@@ -299,7 +299,7 @@ namespace SIRTCOM
             pam.Pin = Convert.ToDecimal(Pin);
             pam.IsEncrypted = DecryptResult;
 
-            lastret = 0;
+            retries = 0;
             do
             {
                 bAgain = false;
@@ -322,11 +322,11 @@ namespace SIRTCOM
                 if ((ret != 0) & (ret != (int)SirtResponse.SirtErrorPamStackFull))
                 {
                     bAgain = true;
-                    lastret++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((bAgain == true) & (lastret < 9));
+            while ((bAgain == true) & (retries < 9));
   
             if ((responselength & (0x04+0x10+0x20+0x40)) > 0) 
             {
@@ -340,19 +340,19 @@ namespace SIRTCOM
         {
             
             int ret=0;
-            int x=0;
+            int retries=0;
             
             do
             {
                 ret = this.objWrapper.ReadPamReg(0, 0, strAdrDec, out outP12_01, out outResponseBuffer);
-                LogToFile("ReadPamReg ('Adr="+strAdrDec+"')  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh="+ x.ToString());
+                LogToFile("ReadPamReg ('Adr="+strAdrDec+"')  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh="+ retries.ToString());
                 if (ret == (int)SirtResponse.SirtErrorTimeout)
                 {
-                   x++;
+                   retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (x < 9));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 9));
 
             return ret;
 
@@ -363,7 +363,7 @@ namespace SIRTCOM
 
             
             int ret = 0;
-            int x = 0;
+            int retries = 0;
             byte P82_1 = 0x00;
             byte P82_2 = 0x00;
             byte[] outResponseBuffer;
@@ -374,11 +374,11 @@ namespace SIRTCOM
                 LogToFile("ReadPamReg P81_1=" + P82_1 + ", p81_2=" + P82_2 + ", Adr=$FFFFFFFF=Wildcard, outP12_01=" + outP12_01.ToString() );
                 if (ret == (int)SirtResponse.SirtErrorTimeout)
                 {
-                    x++;
+                    retries++;
                     Thread.Sleep(100);
                 }
             }
-            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (x < 9));
+            while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 9));
 
             byte[] Adr1 = { outResponseBuffer[4], outResponseBuffer[3], outResponseBuffer[2], outResponseBuffer[1] }; //Little Endian
             strAdresse1 = BitConverter.ToUInt32(Adr1, 0).ToString();
@@ -450,7 +450,7 @@ namespace SIRTCOM
             int ret = 0;
             byte[] RECResponseBuffer;
             byte outP12_01 = 0x00;
-            byte lastret = 0;
+            byte retries = 0;
 
             do
             {
@@ -460,15 +460,15 @@ namespace SIRTCOM
                     ret = this.objWrapper.GetRec(1, out RECResponseBuffer, out outP12_01);
                     if (ret != 0 & ret != (int)SirtResponse.SirtErrorBupOrSemiStackempty)
                     {
-                        LogToFile("GetRec (1,...)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh=" + lastret.ToString());
+                        LogToFile("GetRec (1,...)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12_01=" + outP12_01.ToString() + ", Wdh=" + retries.ToString());
                     }
                     if (ret == (int)SirtResponse.SirtErrorTimeout)
                     {
-                        lastret++;
+                        retries++;
                         Thread.Sleep(100);
                     }
                 }
-                while ((ret == (int)SirtResponse.SirtErrorTimeout) & (lastret < 9));
+                while ((ret == (int)SirtResponse.SirtErrorTimeout) & (retries < 9));
                 
                 long RecvdAddress = NumberFromByteArray(RECResponseBuffer, 3, 6);
                 if (RecvdAddress != 0)
