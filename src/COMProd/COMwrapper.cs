@@ -284,8 +284,8 @@ namespace SIRTCOM
 
         public int SendPAM(string Adresse, string CommandHex, string Zieladresse, byte P81_1, byte EinbauplatzNr, byte level, string KeyHex, string Pin, bool DecryptResult)
         {
-            byte outP12 = 0x00;
-            byte responselength = 0;
+            byte P81_2 = 0x00;
+            byte outP12 = 0;
             int ret;
             byte retries = 0;
 
@@ -303,8 +303,8 @@ namespace SIRTCOM
             do
             {
                 bAgain = false;
-                ret = this.objWrapper.WritePam(P81_1, outP12, Adresse, CommandHex, pam.level, pam.KeyHex, pam.Pin, out responselength);
-                pam.P12 = responselength;
+                ret = this.objWrapper.WritePam(P81_1, P81_2, Adresse, CommandHex, pam.level, pam.KeyHex, pam.Pin, out outP12);
+                pam.P12 = outP12;
                 pam.CommandHex = CommandHex;
                 pam.KeyHex = KeyHex;
                 pam.Pin = Convert.ToDecimal(Pin);
@@ -328,7 +328,7 @@ namespace SIRTCOM
             }
             while ((bAgain == true) & (retries < 9));
   
-            if ((responselength & (0x04+0x10+0x20+0x40)) > 0) 
+            if ((outP12 & (0x04+0x10+0x20+0x40)) > 0) 
             {
                 pam.State = PAM.PAMStates.Error;
             }
