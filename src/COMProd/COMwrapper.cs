@@ -177,7 +177,7 @@ namespace SIRTCOM
         {
             int ret;
             byte outP12_01;
-            long Pam;
+            long PamReg;
             byte[] outResponseBuffer;
 
             ret = ReadPamRegister("4294967295", out outP12_01, out outResponseBuffer);
@@ -185,10 +185,10 @@ namespace SIRTCOM
             {
                 for (int i = 1; i <= 17; i = i + 4)
                 {
-                    Pam = NumberFromByteArray(outResponseBuffer, i, i + 3);
-                    if ((Pam != 4294967295) && (Pam != 0))
+                    PamReg = NumberFromByteArray(outResponseBuffer, i, i + 3);
+                    if ((PamReg != 4294967295) && (PamReg != 0))
                     {
-                        DeletePams(0x40, Pam.ToString());
+                        DeletePams(0x40, PamReg.ToString());
                     }
                 }
             }
@@ -226,7 +226,7 @@ namespace SIRTCOM
 
             byte outP12 = 0x00;
             int ret = 0;
-            byte[] outResponseBufPtr;
+            byte[] outResponseBuffer;
             bool bAgain = false;
             byte retries = 0;
 
@@ -249,7 +249,7 @@ namespace SIRTCOM
             do
             {
                 bAgain = false;
-                ret = this.objWrapper.GetRec(4, out outResponseBufPtr,out outP12);
+                ret = this.objWrapper.GetRec(4, out outResponseBuffer,out outP12);
                 LogToFile("GetRec (4...)  ret=" + ret.ToString() + ": " + this.objWrapper.GetLastErrorMessage() + " P12="+outP12.ToString());
                 if (ret != 0)
                 {
@@ -599,9 +599,9 @@ namespace SIRTCOM
             string s = "";
             lock (thisLock)
             {
-                foreach (long pam in RadioAddrList)
+                foreach (long address in RadioAddrList)
                 {
-                    s += pam.ToString() + " ";
+                    s += address.ToString() + " ";
                 }
             }
             return s.Trim();
@@ -852,11 +852,11 @@ namespace SIRTCOM
         public int GetRec(byte recParameter, out byte[] outResponseBuffer, out byte outP12_01)
         {
             
-            SirtDLL.SirtInterface.SirtsResRec outResponseBufPtr;
+            SirtDLL.SirtInterface.SirtsResRec outResponse;
             
-            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Get_REC(recParameter, out outResponseBufPtr);
-            outResponseBuffer = outResponseBufPtr.ResponseBuffer;
-            outP12_01 = outResponseBufPtr.P12_01;
+            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Get_REC(recParameter, out outResponse);
+            outResponseBuffer = outResponse.ResponseBuffer;
+            outP12_01 = outResponse.P12_01;
             MakeErrorMessage((SirtDLL.SirtInterface.SirtResponse)(_lastErrorCode & 0xFF));
             return _lastErrorCode;
         }
@@ -877,9 +877,9 @@ namespace SIRTCOM
             }
             else
             { 
-                byte[] KeyHex = SirtDLL.Tools.StringToByteArrayFastest(strKeyHex);
+                byte[] KeyBytes = SirtDLL.Tools.StringToByteArrayFastest(strKeyHex);
                 key.key = new byte[16]; 
-                Array.Copy(KeyHex,0, key.key, 0, KeyHex.Length); 
+                Array.Copy(KeyBytes,0, key.key, 0, KeyBytes.Length); 
             }
 
             _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Write_PAM(P81_1,P81_2,VarAdPam,cmd,level,Convert.ToUInt32(pin),key.key,out p12);
@@ -891,12 +891,12 @@ namespace SIRTCOM
         {
 
             uint VarAdPam = Convert.ToUInt32(strAdrDec);
-            SirtDLL.SirtInterface.SirtsResRec outResponseBufPtr;
+            SirtDLL.SirtInterface.SirtsResRec outResponse;
 
-            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Read_PAMreg(p82_1, p82_2, VarAdPam, out outResponseBufPtr);
+            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Read_PAMreg(p82_1, p82_2, VarAdPam, out outResponse);
             
-            outP12_01 = outResponseBufPtr.P12_01;
-            outResponseBuffer = outResponseBufPtr.ResponseBuffer;
+            outP12_01 = outResponse.P12_01;
+            outResponseBuffer = outResponse.ResponseBuffer;
             MakeErrorMessage((SirtDLL.SirtInterface.SirtResponse)(_lastErrorCode & 0xFF));
             return _lastErrorCode;
         }
@@ -919,8 +919,8 @@ namespace SIRTCOM
 
         public int SirtDecrypt(ref byte[] buffer, string strKeyHex)
         {
-            byte[] KeyHex = SirtDLL.Tools.StringToByteArrayFastest(strKeyHex);
-            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Decrypt(buffer, KeyHex);
+            byte[] KeyBytes = SirtDLL.Tools.StringToByteArrayFastest(strKeyHex);
+            _lastErrorCode = SirtDLL.SirtInterface.SirtFunc.SIRT_Decrypt(buffer, KeyBytes);
             MakeErrorMessage((SirtDLL.SirtInterface.SirtResponse)(_lastErrorCode & 0xFF));
             return _lastErrorCode;
         }
