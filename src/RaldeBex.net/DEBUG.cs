@@ -237,18 +237,18 @@ namespace SIRTCOM
 
             //Volume_Per_pulse
             byte[] f = { ResponseBuffer[53], ResponseBuffer[52], ResponseBuffer[51], ResponseBuffer[50] };
-            int intfil = BitConverter.ToInt32(f, 0);
-            if (intfil < 0)
+            int rawVolume = BitConverter.ToInt32(f, 0);
+            if (rawVolume < 0)
             {
 
-                intfil = intfil & (0x7FFFFFFF);
-                Volume_Per_pulse = -(Convert.ToDouble(intfil) / 65536.0);
+                rawVolume = rawVolume & (0x7FFFFFFF);
+                Volume_Per_pulse = -(Convert.ToDouble(rawVolume) / 65536.0);
 
             }
             else    //Nicht negativ
             {
-                intfil = intfil & (0x7FFFFFFF);
-                Volume_Per_pulse = (Convert.ToDouble(intfil) / 65536.0);
+                rawVolume = rawVolume & (0x7FFFFFFF);
+                Volume_Per_pulse = (Convert.ToDouble(rawVolume) / 65536.0);
 
             }
 
