@@ -64,9 +64,10 @@ namespace SIRTCOM
             {
                 lock (logLock)
                 {
-                    System.IO.StreamWriter w = System.IO.File.AppendText(this.LogFileName);
-                    w.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + Text);
-                    w.Close();
+                    using (System.IO.StreamWriter w = System.IO.File.AppendText(this.LogFileName))
+                    {
+                        w.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + Text);
+                    }
                 }
 
                 return true;
@@ -495,8 +496,7 @@ namespace SIRTCOM
                                 LogToFile("SEMI received from " + RecvdAddress.ToString() + " for Ebp " + p.EinbauplatzNr);
                                 if (p.IsEncrypted)
                                 {
-                                    ret = p.DecryptResult;
-                                    LogToFile("Decryption returned " + ret);
+                                    LogToFile("Decryption returned " + p.DecryptResult);
                                 }
                                 LogToFile(p.Semi.TextData);
                                 FireEventStateChanged(p.EinbauplatzNr, RECResponseBuffer[8], RecvdAddress.ToString());
@@ -507,8 +507,7 @@ namespace SIRTCOM
                                 LogToFile("DEBUG received from " + RecvdAddress.ToString() + " for Ebp " + p.EinbauplatzNr);
                                 if (p.IsEncrypted)
                                 {
-                                    ret = p.DecryptResult;
-                                    LogToFile("Decryption returned " + ret);
+                                    LogToFile("Decryption returned " + p.DecryptResult);
                                 }
                                 LogToFile(p.Debug.TextData);
                                 FireEventStateChanged(p.EinbauplatzNr, RECResponseBuffer[8], RecvdAddress.ToString());

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using SirtDLL;
 using Xunit;
@@ -11,6 +12,11 @@ namespace SIRTCOM.Tests
     {
         const uint Meter = 4290990163; // FFC35053
         const string Key = "00112233445566778899AABBCCDDEEFF";
+
+        struct Rlimit { public ulong Cur, Max; }
+        [DllImport("libc")] static extern int getrlimit(int resource, out Rlimit limit);
+        [DllImport("libc")] static extern int setrlimit(int resource, ref Rlimit limit);
+        [DllImport("libc")] static extern IntPtr signal(int signum, IntPtr handler);
 
         [Fact]
         public void InitialiseOpensAndActivatesTheStick_OrReportsTheDriversError()
@@ -52,6 +58,18 @@ namespace SIRTCOM.Tests
             steps();
             other.Join();
             Assert.Equal(1000, File.ReadAllLines(station.Log).Count(l => l.EndsWith("\tparallel step")));
+
+            // the disk is full while a line longer than the writer's buffer is written, then has room again
+            const int RLIMIT_FSIZE = 1, SIGXFSZ = 25;
+            Rlimit room, full;
+            getrlimit(RLIMIT_FSIZE, out room);
+            full = new Rlimit { Cur = (ulong)new FileInfo(station.Log).Length, Max = room.Max };
+            signal(SIGXFSZ, (IntPtr)1); // ignored: the write fails with "File too large"
+            setrlimit(RLIMIT_FSIZE, ref full);
+            bool logged = station.Sm.LogToFile(new string('x', 10000));
+            setrlimit(RLIMIT_FSIZE, ref room);
+            Assert.False(logged);
+            Assert.True(station.Sm.LogToFile("step after the disk was full"));
         }
 
         [Fact]
